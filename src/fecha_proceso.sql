@@ -1,0 +1,1 @@
+create table fecha_proceso ( tabla varchar(50), fecha datetime )
