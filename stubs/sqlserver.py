@@ -77,8 +77,6 @@ class Session(socketserver.BaseRequestHandler):
 					self.send(self.batch(msg[struct.unpack("<I", msg[:4])[0]:].decode("utf-16le")))
 				elif kind == 0x03:
 					self.send(self.rpc(msg[struct.unpack("<I", msg[:4])[0]:]))
-				elif kind == 0x06:
-					self.send(done(0x20))
 		except (EOFError, ConnectionError):
 			pass
 
@@ -138,8 +136,8 @@ class Session(socketserver.BaseRequestHandler):
 		n = msg[pos + 2]
 		raw, pos = msg[pos + 3:pos + 3 + n], pos + 3 + n
 		if n == 0: return None, pos
-		if t == 0x6D: return struct.unpack("<d" if n == 8 else "<f", raw)[0], pos
-		if t == 0x6F: return dtext(*struct.unpack("<iI" if n == 8 else "<HH", raw)), pos
+		if t == 0x6D: return struct.unpack("<d", raw)[0], pos
+		if t == 0x6F: return dtext(*struct.unpack("<iI", raw)), pos
 		return int.from_bytes(raw, "little", signed=True), pos
 
 	def run(self, sql, params, browse, fmtonly):
