@@ -126,7 +126,7 @@ class Session(socketserver.BaseRequestHandler):
 			return self.error(str(e), 50000, 0xFE)
 
 	def param(self, msg, pos):  # the value of one RPC parameter, from its type info
-		t, size = msg[pos], msg[pos + 1]
+		t = msg[pos]
 		if t in (0xE7, 0xEF, 0xA7, 0xAF):
 			n, = struct.unpack("<H", msg[pos + 8:pos + 10])
 			pos += 10
