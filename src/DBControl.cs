@@ -111,8 +111,9 @@ namespace CalmeVia
 			Random r = new Random();
 			int rInt = r.Next(0, 32000);
 
-			for (reader=Query("select "+Key+" from "+Table+" where " + Key+"="+rInt);reader.Read();reader=Query("select "+Key+" from "+Table+" where " + Key+"="+rInt))
+			for (reader=Query("select "+Key+" from "+Table+" where " + Key+"="+rInt);reader.Read();reader.Close(),reader=Query("select "+Key+" from "+Table+" where " + Key+"="+rInt))
 				rInt=r.Next(0,32000);
+			reader.Close();
 			return rInt;
 		}
 

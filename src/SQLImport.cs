@@ -104,6 +104,7 @@ namespace CalmeVia
 					}
 				}
 			}
+			reader.Close();
 			FechasProceso(Table);
 			
 			pLog.Text = DateTime.Now.ToString()+" Tabla "+Table+" Procesada, Registros: "+Conta+" - Errores: "+ErrCount+'\r'+'\n'+pLog.Text;
@@ -147,7 +148,7 @@ namespace CalmeVia
 				}
 				catch (Exception e)
 				{
-					Log.AddError("Error al Copiar Campo '"+Origen.GetName(reg1)+"', Origen: "+Origen.GetDataTypeName(reg1)+" a "+Table.Columns[Origen.GetName(reg1)].DataType.ToString()+'\r'+'\n'+e.ToString());
+					Log.AddError("Error al Copiar Campo '"+Origen.GetName(reg1)+"', Origen: "+Origen.GetDataTypeName(reg1)+" a "+Table.Columns[Origen.GetName(reg1)]?.DataType.ToString()+'\r'+'\n'+e.ToString());
 				}
 			}
 		}

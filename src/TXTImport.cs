@@ -109,7 +109,7 @@ namespace CalmeVia
 								result+=System.Convert.ToInt64(token);
 								break;
 							case "R":
-								result+=System.Convert.ToDouble(token);
+								result+=System.Convert.ToDouble(token).ToString(System.Globalization.CultureInfo.InvariantCulture);
 								break;
 							case "S":
 								if (Formato.Length>2)
@@ -172,8 +172,10 @@ namespace CalmeVia
 										
 										int RefIdValue=DB.GetKey(RefTable,RefId);
 										DB.Execute("insert into "+RefTable+" ("+RefId+","+RefCampo+") values("+RefIdValue+",'"+DobleComillaSimple(token)+"')");
+										DB.myConn.Close();
 										result +=RefIdValue;
 									}
+									R.Close();
 								}
 								break;
 						}

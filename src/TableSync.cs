@@ -85,10 +85,12 @@ namespace CalmeVia
 					}
 				}
 			}
+			readerO.Close();
 
 			for (readerD = DBDestiny.Query("select "+FieldD[0]+" from "+TableD);readerD.Read();)
 			{
-				if (!DBSource.Query("select "+FieldO[0]+" from "+TableO+" where "+FieldO[0]+" = '"+DobleComillaSimple(readerD[0].ToString())+"'").Read())
+				System.Data.SqlClient.SqlDataReader readerS = DBSource.Query("select "+FieldO[0]+" from "+TableO+" where "+FieldO[0]+" = '"+DobleComillaSimple(readerD[0].ToString())+"'");
+				if (!readerS.Read())
 				{
 					try
 					{
@@ -99,7 +101,9 @@ namespace CalmeVia
 						Log.AddError("Error al borar:   "+e.ToString());
 					}
 				}
+				readerS.Close();
 			}
+			readerD.Close();
 		}
 
 		private string DobleComillaSimple(string A)

@@ -85,13 +85,18 @@ namespace CalmeVia.Tests
 			string dsn = pSrv.Dsn("txt", "create table t ( i int, r float, s varchar(3), q varchar(9), m int, d datetime, l int )",
 				"create table ref ( id int primary key, txt varchar(9) )", "create table hijo ( x int )",
 				"insert into ref values (5, 'uno')", "insert into hijo values (1)", "insert into t ( i ) values (99)");
-			string log = Import(dsn, "1;2.5;abcdef;XXabcYY;AB123CD;19990700;uno\n2;1;ab;XXq;XY045;00650015;nuevo\n3;0;c;XXq;XY7;00050302;nuevo\n4;0;c;XXq;XY7;00000000; \n",
+			string log = Import(dsn + ";Max Pool Size=3", "1;2.5;abcdef;XXabcYY;AB123CD;19990700;uno\n2;1;ab;XXq;XY045;00650015;nuevo\n3;0;c;XXq;XY7;00050302;otro\n4;0;c;XXq;XY7;00000000; \n",
 				"0,I", "1,R", "2,S,3", "3,Q,2,3", "4,M,2,3", "5,D", "6,L,ref,id,txt");
-			int nuevo = (int)new DBControl(dsn).dataSetQuery("select id from ref where txt='nuevo'").Tables[0].Rows[0][0];
-			Assert.Equal("1,2.5,abc,abc,123,1999-07-01,5|2,1,ab,q,45,1965-01-15," + nuevo + "|3,0,c,q,7,2005-03-02," + nuevo + "|4,0,c,q,7,,", Rows(dsn, "select * from t order by i"));
+			string[] nuevos = Rows(dsn, "select id from ref where txt <> 'uno' order by txt").Split('|');
+			Assert.Equal("1,2.5,abc,abc,123,1999-07-01,5|2,1,ab,q,45,1965-01-15," + nuevos[0] + "|3,0,c,q,7,2005-03-02," + nuevos[1] + "|4,0,c,q,7,,", Rows(dsn, "select * from t order by i"));
 			Assert.Equal("", Rows(dsn, "select * from hijo"));
 			Assert.Equal("t", Rows(dsn, "select tabla from fecha_proceso"));
 			Assert.Contains("Tabla t Procesada, Registros: 4 - Errores: 0", log);
+			System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+			System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("es-ES");
+			try { Import(dsn, "5;7,5\n", "0,I", "1,R"); }
+			finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+			Assert.Equal("5,7.5", Rows(dsn, "select i, r from t"));
 		}
 
 		[Fact]
@@ -121,7 +126,7 @@ namespace CalmeVia.Tests
 		[Fact]
 		public void SQLImportUpdatesAndInsertsByKey()
 		{
-			string o = pSrv.Dsn("sqlo", "create table o ( k int primary key, s varchar(20), b bit )", "insert into o values (1, 'longer text', 1)", "insert into o values (2, 'ab', 0)");
+			string o = pSrv.Dsn("sqlo", "create table o ( k int primary key, s varchar(20), b bit )", "insert into o values (1, 'longer text', 1)", "insert into o values (2, 'ab', 0)") + ";Max Pool Size=1";
 			string d = pSrv.Dsn("sqld", "create table d ( k int primary key, s varchar(4), b varchar(1) )", "insert into d values (1, 'old', 'x')", "insert into d values (9, 'z', 'z')");
 			new SQLImport(o, d, pProcess, pLog).ProcesarSql2Table("select k, s, b from o", "d", 1, false);
 			Assert.Equal("1,long,1|2,ab,0|9,z,z", Rows(d, "select * from d order by k"));
@@ -129,6 +134,9 @@ namespace CalmeVia.Tests
 			Assert.Equal("d", Rows(d, "select tabla from fecha_proceso"));
 			new SQLImport(o, d, pProcess, pLog).ProcesarSql2Table("select k, s, b from o", "d", 1, true);
 			Assert.Equal("1,long,1|2,ab,0", Rows(d, "select * from d order by k"));
+			new SQLImport(o, d, pProcess, pLog).ProcesarSql2Table("select k, 'new' as s, b as sobra from o", "d", 1, false);
+			Assert.Contains("Error al Copiar Campo 'sobra'", LogText("Errors.Log"));
+			Assert.Equal("1,new,1|2,new,0", Rows(d, "select * from d order by k"));
 		}
 
 		[Fact]
@@ -137,7 +145,7 @@ namespace CalmeVia.Tests
 			string dsn = pSrv.Dsn("sync", "create table a ( k int primary key, v varchar(9), f datetime )", "create table b ( k int primary key, v varchar(9), f datetime )",
 				"insert into a values (1, 'x', { d '2020-01-31' })", "insert into a values (2, 'y', getdate())", "insert into b values (1, 'old', getdate())", "insert into b values (3, 'gone', null)");
 			string[] campos = { "k", "v", "f" };
-			new TableSync(dsn, dsn).Start("a", "b", campos, campos);
+			new TableSync(dsn + ";Max Pool Size=3", dsn + ";Max Pool Size=3").Start("a", "b", campos, campos);
 			Assert.Equal(Rows(dsn, "select * from a order by k"), Rows(dsn, "select * from b order by k"));
 		}
 
@@ -162,7 +170,7 @@ namespace CalmeVia.Tests
 		{
 			string dsn = pSrv.Dsn("key", "create table k ( id int primary key )",
 				"insert into k (id) with recursive c(x) as (select 0 union all select x + 1 from c where x < 28799) select x from c");
-			DBControl DB = new DBControl(dsn);
+			DBControl DB = new DBControl(dsn + ";Max Pool Size=1");
 			for (int i = 0; i < 2; i++)
 				Assert.Equal("0", Rows(dsn, "select count(*) from k where id = " + DB.GetKey("k", "id")));
 		}
